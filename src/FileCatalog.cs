@@ -431,10 +431,10 @@ namespace _dormeNo {
             try { full = Path.GetFullPath(path); } catch { full = path; }
             full = full.TrimEnd('\\', '/');
             if (full.Length == 2 && full[1] == ':') full += "\\";
-            // The result always ends with a backslash, so StartsWith prefix checks cannot match a
-            // sibling. For example, root "D:\Course" gives "D:\Course\", which does not prefix
-            // "D:\Course2\a.ppt".
-            if (full.Length > 0 && full[full.Length - 1] != '\\') full += "\\";
+            // The result always ends with the platform's separator, so StartsWith prefix checks
+            // cannot match a sibling. For example, root "D:\Course" gives "D:\Course\", which
+            // does not prefix "D:\Course2\a.ppt".
+            if (full.Length > 0 && full[full.Length - 1] != Path.DirectorySeparatorChar) full += Path.DirectorySeparatorChar;
             return full;
         }
 
