@@ -24,6 +24,24 @@ namespace _dormeNo
                 return form.ShowDialog(owner) == DialogResult.OK;
         }
 
+        /// <summary>
+        /// The look every dialog of the program shares: the window colours, a fixed border and a
+        /// place centred on its owner.
+        /// </summary>
+        public static void Prepare(Form form, string title)
+        {
+            form.Text = title;
+            form.BackColor = Theme.Window;
+            form.ForeColor = Theme.Text;
+            form.Font = Theme.FontBody;
+            form.AutoScaleMode = AutoScaleMode.None;
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false;
+            form.MinimizeBox = false;
+            form.ShowInTaskbar = false;
+            form.StartPosition = FormStartPosition.CenterParent;
+        }
+
         private sealed class DialogForm : Form
         {
             private readonly string message;
@@ -33,16 +51,7 @@ namespace _dormeNo
             public DialogForm(string title, string text, string okText, string cancelText, bool danger)
             {
                 message = text ?? "";
-                Text = title;
-                BackColor = Theme.Window;
-                ForeColor = Theme.Text;
-                Font = Theme.FontBody;
-                AutoScaleMode = AutoScaleMode.None;
-                FormBorderStyle = FormBorderStyle.FixedDialog;
-                MaximizeBox = false;
-                MinimizeBox = false;
-                ShowInTaskbar = false;
-                StartPosition = FormStartPosition.CenterParent;
+                Prepare(this, title);
                 SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
 
                 okButton = new FluentButton();

@@ -23,15 +23,7 @@ namespace _dormeNo
             public QrForm(QrCode code)
             {
                 this.code = code;
-                Text = "扫码打开上传地址";
-                BackColor = Theme.Window;
-                Font = Theme.FontBody;
-                AutoScaleMode = AutoScaleMode.None;
-                FormBorderStyle = FormBorderStyle.FixedDialog;
-                MaximizeBox = false;
-                MinimizeBox = false;
-                ShowInTaskbar = false;
-                StartPosition = FormStartPosition.CenterParent;
+                MessageDialog.Prepare(this, "扫码打开上传地址");
                 SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
                 closeButton = new FluentButton();
                 closeButton.Text = "关闭";

@@ -25,16 +25,7 @@ namespace _dormeNo
             this.catalog = catalog;
             this.auth = auth;
             this.uploads = uploads;
-            Text = "设置";
-            BackColor = Theme.Window;
-            ForeColor = Theme.Text;
-            Font = Theme.FontBody;
-            AutoScaleMode = AutoScaleMode.None;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
+            MessageDialog.Prepare(this, "设置");
 
             AppConfig snapshot = ConfigStore.Instance.Read(delegate(AppConfig c)
             {
@@ -66,11 +57,8 @@ namespace _dormeNo
             whitelistBox.Text = string.Join(", ", snapshot.Whitelist.ToArray());
             y += Draw.Scale(this, 96) + Draw.Scale(this, 12);
 
-            hiddenBox = new CheckBox();
-            hiddenBox.Text = "显示隐藏文件";
+            hiddenBox = AddCheck("显示隐藏文件", boxLeft, y, boxW);
             hiddenBox.Checked = snapshot.ShowHiddenFiles;
-            hiddenBox.Bounds = new Rectangle(boxLeft, y, boxW, rowH);
-            Controls.Add(hiddenBox);
             y += rowH + Draw.Scale(this, 8);
 
             AddLabel("同时上传数", margin, y, labelW);
@@ -83,11 +71,8 @@ namespace _dormeNo
             passwordBox.Password = true;
             passwordBox.Hint = auth.Required ? "已设置，留空则不修改" : "未设置，留空则不需要密码";
             y += rowH + Draw.Scale(this, 4);
-            clearPasswordBox = new CheckBox();
-            clearPasswordBox.Text = "清除密码";
+            clearPasswordBox = AddCheck("清除密码", boxLeft, y, boxW);
             clearPasswordBox.Enabled = auth.Required;
-            clearPasswordBox.Bounds = new Rectangle(boxLeft, y, boxW, rowH);
-            Controls.Add(clearPasswordBox);
             y += rowH + Draw.Scale(this, 8);
 
             AddLabel("上传缓存", margin, y, labelW);
@@ -125,6 +110,15 @@ namespace _dormeNo
             label.Bounds = new Rectangle(x, y, width, Draw.Scale(this, 32));
             Controls.Add(label);
             return label;
+        }
+
+        private CheckBox AddCheck(string text, int x, int y, int width)
+        {
+            CheckBox check = new CheckBox();
+            check.Text = text;
+            check.Bounds = new Rectangle(x, y, width, Draw.Scale(this, 32));
+            Controls.Add(check);
+            return check;
         }
 
         private FluentTextBox AddBox(int x, int y, int width, int height)
