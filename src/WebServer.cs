@@ -50,6 +50,8 @@ namespace _dormeNo
             LanMode = l != null;
             if (l == null) l = TryListen("http://localhost:" + port + "/");
             if (l == null) return false;
+            // A refused LAN binding that localhost made up for is not a failure.
+            LastError = null;
             listener = l;
             Port = port;
             Thread accept = new Thread(delegate () { AcceptLoop(l); });
