@@ -82,23 +82,6 @@ namespace _dormeNo.Tests
         }
 
         [Fact]
-        public void PasswordRefusesAWrongOneAndClears()
-        {
-            WebAuth auth = new WebAuth();
-            auth.SetPassword("secret");
-            try
-            {
-                Assert.True(auth.Required);
-                Assert.False(auth.Verify("wrong"));
-                Assert.True(auth.Verify("secret"));
-                Assert.False(auth.IsValid("made-up"));
-                Assert.True(auth.IsValid(auth.IssueToken()));
-            }
-            finally { auth.SetPassword(""); }
-            Assert.False(auth.Required);
-        }
-
-        [Fact]
         public void ServerServesTheManualAndReportsATakenPort()
         {
             using (ServerHost host = new ServerHost())

@@ -76,6 +76,7 @@ namespace _dormeNo.Tests
                 Assert.Equal(401, host.Send("POST", "/api/shutdown", new { }, "made-up").Status);
             }
             finally { host.Auth.SetPassword(null); }
+            Assert.Equal(false, host.Send("GET", "/api/auth")["Required"]);
             Assert.Equal(404, host.Send("GET", "/api/nothing").Status);
         }
 
@@ -103,11 +104,23 @@ namespace _dormeNo.Tests
         {
             string folder = Folder("upload");
             byte[] data = Bytes(UploadManager.ChunkSize + 1000, 1);
+            // An alert left on the name is cleared once the saved bytes match the declared hash.
+            host.Uploads.SetAlert(host.DirId, "upload\\lesson.mp4", "校验失败");
             Reply done = Upload(folder, "lesson.mp4", data);
             Assert.Equal(true, done["Ok"]);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(host.Root, "upload", "lesson.mp4")));
             Assert.Equal(Sha(data), host.Catalog.HashOf(host.DirId, "upload\\lesson.mp4"));
             Assert.Equal(data.Length, ((Dictionary<string, object>)done["File"])["Size"]);
+            Func<string, object> alertOf = name => ((System.Collections.ArrayList)host.Send("GET", "/api/files?dir=" + host.DirId + "&folder=" + folder + "&page=1&size=10&sort=name")["Files"])
+                .Cast<Dictionary<string, object>>().Single(f => (string)f["Name"] == name)["Alert"];
+            TestSupport.WaitFor(() => alertOf("lesson.mp4") == null);
+
+            // Bytes that differ from the declared hash are saved, then flagged.
+            byte[] bad = Bytes(30, 10);
+            string id = (string)host.Send("POST", "/api/upload/init", new { DirId = host.DirId, Folder = folder, Name = "bad.mp4", Size = bad.Length, Hash = Sha(Bytes(30, 11)) })["UploadId"];
+            Assert.Equal(200, Chunk(id, 0, bad).Status);
+            Assert.Equal(true, host.Send("POST", "/api/upload/complete", new { Id = id })["Ok"]);
+            TestSupport.WaitFor(() => (string)alertOf("bad.mp4") == "校验失败");
         }
 
         [Fact]
@@ -211,16 +224,24 @@ namespace _dormeNo.Tests
         public void FoldersAreCreatedEnsuredRenamedAndDeleted()
         {
             string folder = Folder("folders");
+            Assert.DoesNotContain("第一单元", host.Send("GET", "/api/tree?dir=" + host.DirId).Text);
             Assert.Equal("folders\\第一单元", host.Send("POST", "/api/folder/create", new { DirId = host.DirId, Folder = folder, Name = "第一单元" })["Path"]);
+            // The tree built just before is not served again without the new folder.
+            Assert.Contains("第一单元", host.Send("GET", "/api/tree?dir=" + host.DirId).Text);
             Assert.Equal(400, host.Send("POST", "/api/folder/create", new { DirId = host.DirId, Folder = folder, Name = "第一单元" }).Status);
             Assert.Equal(400, host.Send("POST", "/api/folder/create", new { DirId = host.DirId, Folder = folder, Name = "a/b" }).Status);
             Assert.Equal(200, host.Send("POST", "/api/folder/ensure", new { DirId = host.DirId, Folder = folder, Name = "第一单元" }).Status);
             Assert.Equal(200, host.Send("POST", "/api/folder/ensure", new { DirId = host.DirId, Folder = "folders\\第一单元", Name = "张三" }).Status);
             Assert.Contains("张三", host.Send("GET", "/api/tree?dir=" + host.DirId).Text);
+            File.WriteAllText(Path.Combine(host.Root, "folders", "第一单元", "张三", "作业.pptx"), "hw");
+            host.Uploads.SetAlert(host.DirId, "folders\\第一单元\\张三\\作业.pptx", "校验失败");
             Assert.Equal("folders\\第二单元", host.Send("POST", "/api/folder/rename", new { DirId = host.DirId, Path = "folders\\第一单元", Name = "第二单元" })["Path"]);
             Assert.True(Directory.Exists(Path.Combine(host.Root, "folders", "第二单元", "张三")));
+            Assert.Equal("校验失败", host.Uploads.GetAlert(host.DirId, "folders\\第二单元\\张三\\作业.pptx"));
+            Assert.Null(host.Uploads.GetAlert(host.DirId, "folders\\第一单元\\张三\\作业.pptx"));
             Assert.Equal(200, host.Send("POST", "/api/folder/delete", new { DirId = host.DirId, Path = "folders\\第二单元" }).Status);
             Assert.False(Directory.Exists(Path.Combine(host.Root, "folders", "第二单元")));
+            Assert.Null(host.Uploads.GetAlert(host.DirId, "folders\\第二单元\\张三\\作业.pptx"));
             Assert.Equal("根目录不能删除", host.Send("POST", "/api/folder/delete", new { DirId = host.DirId, Path = "" })["Error"]);
         }
 
