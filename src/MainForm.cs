@@ -235,14 +235,16 @@ namespace _dormeNo
         /// <summary>
         /// Only the first request to show is swallowed when the form was built with restarted true,
         /// so that instance comes up in the tray. The flag is cleared on that first call either
-        /// way, so later Show calls behave normally.
+        /// way, so later Show calls behave normally. The handle is still created then, so that
+        /// Close runs OnFormClosing and ends the message loop, and BeginInvoke works, before the
+        /// window is ever shown.
         /// </summary>
         protected override void SetVisibleCore(bool value)
         {
             if (startHidden)
             {
                 startHidden = false;
-                if (value) { base.SetVisibleCore(false); return; }
+                if (value) { base.SetVisibleCore(false); if (!IsHandleCreated) CreateHandle(); return; }
             }
             base.SetVisibleCore(value);
         }

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace _dormeNo.Tests
@@ -99,6 +101,27 @@ namespace _dormeNo.Tests
                 Assert.False(string.IsNullOrEmpty(server.LastError));
             }
             finally { taken.Stop(); }
+        }
+
+        [Fact]
+        public void ShutdownEndsAProgramStartedInTheTray()
+        {
+            int saved = ConfigStore.Instance.Read(c => c.Port), port = TestSupport.FreePort();
+            ConfigStore.Instance.Mutate(c => c.Port = port);
+            try
+            {
+                Thread ui = new Thread(() => Application.Run(new MainForm(true)));
+                ui.IsBackground = true;
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                TestSupport.WaitFor(() =>
+                {
+                    try { new WebClient().UploadString("http://localhost:" + port + "/api/shutdown", "{}"); return true; }
+                    catch (WebException) { return false; }
+                });
+                Assert.True(ui.Join(15000));
+            }
+            finally { ConfigStore.Instance.Mutate(c => c.Port = saved); }
         }
 
         [Fact]
