@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web.Script.Serialization;
 namespace _dormeNo {
 internal sealed class WebAuth {
@@ -10,8 +12,10 @@ readonly HashSet<string> tokens = new HashSet<string>(StringComparer.Ordinal);
 public bool Required {
 get { return ConfigStore.Instance.Read(c => !String.IsNullOrEmpty(c.PasswordHash) && !String.IsNullOrEmpty(c.PasswordSalt)); }
 }
-/// <summary>Compose the stored hash of a salt and plaintext password.</summary>
-public static string ComposeHash(string salt, string password) { return Hashing.Sha256String(salt + "|" + password); }
+/// <summary>Compose the stored hash of a salt and plaintext password: PBKDF2 with HMAC-SHA256 and 100,000 rounds, as 64 lower-case hex digits.</summary>
+public static string ComposeHash(string salt, string password) {
+using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 100000, HashAlgorithmName.SHA256)) return BitConverter.ToString(kdf.GetBytes(32)).Replace("-", "").ToLowerInvariant();
+}
 public void SetPassword(string plain) {
 if (String.IsNullOrEmpty(plain)) {
 // An empty or null password clears both fields, which turns Required off and lets every request
@@ -33,7 +37,12 @@ string salt = ConfigStore.Instance.Read(c => c.PasswordSalt);
 string hash = ConfigStore.Instance.Read(c => c.PasswordHash);
 string second = ComposeHash(salt, password);
 // Case is ignored, so a stored hash in upper- or lower-case hex still matches.
-return String.Equals(second, hash, StringComparison.OrdinalIgnoreCase);
+if (String.Equals(second, hash, StringComparison.OrdinalIgnoreCase)) return true;
+// A hash saved in the older form, one SHA-256 of salt|password, still matches, and is then
+// replaced by the stretched one.
+if (!String.Equals(Hashing.Sha256String(salt + "|" + password), hash, StringComparison.OrdinalIgnoreCase)) return false;
+ConfigStore.Instance.Mutate(c => c.PasswordHash = second);
+return true;
 }
 public string IssueToken() {
 string tok = Hashing.RandomHex(24);

@@ -71,6 +71,13 @@ namespace _dormeNo.Tests
                 Assert.Equal(true, host.Send("GET", "/api/auth")["Required"]);
                 Assert.Equal(401, host.Send("GET", "/api/dirs").Status);
                 Assert.Equal(401, host.Send("POST", "/api/login", new { Password = "bad" }).Status);
+                // The stored hash is stretched; one in the older single SHA-256 form still signs in
+                // and is then stored stretched.
+                string salt = ConfigStore.Instance.Read(c => c.PasswordSalt), single = Hashing.Sha256String(salt + "|pw");
+                Assert.NotEqual(single, ConfigStore.Instance.Read(c => c.PasswordHash));
+                ConfigStore.Instance.Mutate(c => c.PasswordHash = single);
+                Assert.Equal(200, host.Send("POST", "/api/login", new { Password = "pw" }).Status);
+                Assert.NotEqual(single, ConfigStore.Instance.Read(c => c.PasswordHash));
                 string token = (string)host.Send("POST", "/api/login", new { Password = "pw" })["Token"];
                 Assert.Equal(200, host.Send("GET", "/api/dirs", null, token).Status);
                 Assert.Equal(401, host.Send("POST", "/api/shutdown", new { }, "made-up").Status);
