@@ -378,8 +378,10 @@ namespace _dormeNo {
             // This is the same removal check, made again before the new map is published and
             // saved.
             if (GetState(id) == null) { state.Indexing = false; state.SilentIndexing = false; return; }
-            lock (state.Gate) state.Files = next;
-            SaveIndexFile(id, next);
+            lock (state.Gate) {
+                state.Files = next;
+                SaveIndexFile(id, next);
+            }
 
             int elapsed = (int)(DateTime.UtcNow - startedUtc).TotalMilliseconds;
             // Keeps Indexing true for at least 700 ms from the start of the pass, so a quick pass
@@ -859,16 +861,16 @@ namespace _dormeNo {
             lock (s.Gate) {
                 s.Files[NormalizeRel(rel)] = e;
                 s.Tree = null;
+                // The whole index is rewritten after each single-entry change, under s.Gate so that
+                // no other change runs while it is written.
+                SaveIndexFile(dirId, s.Files);
             }
-            // The whole index is rewritten after each single-entry change.
-            SaveIndexFile(dirId, s.Files);
         }
 
         public void RemoveEntry(string dirId, string rel) {
             DirectoryState s = GetState(dirId);
             if (s == null) return;
-            lock (s.Gate) { s.Files.Remove(NormalizeRel(rel)); s.Tree = null; }
-            SaveIndexFile(dirId, s.Files);
+            lock (s.Gate) { s.Files.Remove(NormalizeRel(rel)); s.Tree = null; SaveIndexFile(dirId, s.Files); }
         }
 
         public void RenameEntry(string dirId, string oldRel, string newRel) {
@@ -882,8 +884,8 @@ namespace _dormeNo {
                     s.Files[NormalizeRel(newRel)] = e;
                 }
                 s.Tree = null;
+                SaveIndexFile(dirId, s.Files);
             }
-            SaveIndexFile(dirId, s.Files);
         }
 
         // Moves a file that lives under a directory to the recycle bin.
@@ -996,8 +998,8 @@ namespace _dormeNo {
                 }
                 s.Tree = null;
                 s.LastTreeBuild = DateTime.MinValue;
+                SaveIndexFile(dirId, s.Files);
             }
-            SaveIndexFile(dirId, s.Files);
         }
 
         public bool DeleteFolder(string dirId, string rel, out string error) {
@@ -1034,8 +1036,8 @@ namespace _dormeNo {
                 }
                 s.Tree = null;
                 s.LastTreeBuild = DateTime.MinValue;
+                SaveIndexFile(dirId, s.Files);
             }
-            SaveIndexFile(dirId, s.Files);
         }
 
         public static bool Recycle(string path) {
