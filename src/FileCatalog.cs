@@ -379,6 +379,13 @@ namespace _dormeNo {
             // saved.
             if (GetState(id) == null) { state.Indexing = false; state.SilentIndexing = false; return; }
             lock (state.Gate) {
+                // Entries that uploads, renames and deletes changed in the live map during the pass
+                // are kept over the pass's older view of them.
+                foreach (KeyValuePair<string, IndexEntry> kv in state.Files) {
+                    IndexEntry before;
+                    if (!old.TryGetValue(kv.Key, out before) || !ReferenceEquals(before, kv.Value)) next[kv.Key] = kv.Value;
+                }
+                foreach (string key in old.Keys) if (!state.Files.ContainsKey(key)) next.Remove(key);
                 state.Files = next;
                 SaveIndexFile(id, next);
             }

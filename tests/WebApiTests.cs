@@ -128,6 +128,16 @@ namespace _dormeNo.Tests
             Assert.Equal(200, Chunk(id, 0, bad).Status);
             Assert.Equal(true, host.Send("POST", "/api/upload/complete", new { Id = id })["Ok"]);
             TestSupport.WaitFor(() => (string)alertOf("bad.mp4") == "校验失败");
+
+            // An upload saved while an index pass is hashing stays in the index that pass publishes.
+            File.WriteAllBytes(Path.Combine(host.Root, "upload", "big.mp4"), new byte[64 * 1024 * 1024]);
+            FileCatalog.DirectoryState state = host.Catalog.GetState(host.DirId);
+            host.Catalog.Reindex(host.DirId);
+            TestSupport.WaitFor(() => state.IndexTotalBytes >= 64 * 1024 * 1024 && state.IndexDone < state.IndexTotal);
+            byte[] during = Bytes(40, 12);
+            Upload(folder, "during.mp4", during);
+            TestSupport.WaitFor(() => !state.Indexing);
+            Assert.Equal(Sha(during), host.Catalog.HashOf(host.DirId, "upload\\during.mp4"));
         }
 
         [Fact]
