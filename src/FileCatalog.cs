@@ -332,7 +332,7 @@ namespace _dormeNo {
                     // listed.
                     try { totalBytes += new FileInfo(full).Length; } catch { }
                 }
-            } catch (Exception ex) { state.IndexError = ex.Message; }
+            } catch (Exception ex) { state.IndexError = ex.Message; throw; }
             state.IndexTotal = files.Count;
             state.IndexTotalBytes = totalBytes;
             Dictionary<string, IndexEntry> next = new Dictionary<string, IndexEntry>(StringComparer.OrdinalIgnoreCase);
@@ -407,7 +407,9 @@ namespace _dormeNo {
             while (stack.Count > 0) {
                 string cur = stack.Pop();
                 string[] files = null, dirs = null;
-                try { files = Directory.GetFiles(cur); } catch { }
+                // A root that can't be read fails the pass, so its saved index is not replaced by
+                // an empty one.
+                try { files = Directory.GetFiles(cur); } catch { if (ReferenceEquals(cur, root)) throw; }
                 try { dirs = Directory.GetDirectories(cur); } catch { }
                 if (files != null) {
                     for (int i = 0; i < files.Length; i++) {
