@@ -426,7 +426,7 @@ namespace _dormeNo
                     // Touch the session folder itself. LoadSession takes LastActiveUtc from this
                     // folder's write time, and the startup cleanup ages folders by it. Writes
                     // inside "chunks" don't update it.
-                    try { File.SetLastWriteTimeUtc(session.SessionDir, DateTime.UtcNow); } catch { }
+                    try { Directory.SetLastWriteTimeUtc(session.SessionDir, DateTime.UtcNow); } catch { }
                 }
                 return null;
             }
