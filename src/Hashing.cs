@@ -63,7 +63,7 @@ namespace _dormeNo
             return true;
         }
 
-        private static string Hex(byte[] bytes)
+        internal static string Hex(byte[] bytes)
         {
             StringBuilder sb = new StringBuilder(bytes.Length * 2);
             for (int i = 0; i < bytes.Length; i++) sb.Append(bytes[i].ToString("x2"));

@@ -14,7 +14,7 @@ get { return ConfigStore.Instance.Read(c => !String.IsNullOrEmpty(c.PasswordHash
 }
 /// <summary>Compose the stored hash of a salt and plaintext password: PBKDF2 with HMAC-SHA256 and 100,000 rounds, as 64 lower-case hex digits.</summary>
 public static string ComposeHash(string salt, string password) {
-using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 100000, HashAlgorithmName.SHA256)) return BitConverter.ToString(kdf.GetBytes(32)).Replace("-", "").ToLowerInvariant();
+using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 100000, HashAlgorithmName.SHA256)) return Hashing.Hex(kdf.GetBytes(32));
 }
 public void SetPassword(string plain) {
 if (String.IsNullOrEmpty(plain)) {
