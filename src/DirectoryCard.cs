@@ -175,9 +175,8 @@ namespace _dormeNo
             }
             int pad = Draw.Scale(this, 14);
             int radius = Draw.Scale(this, 9);
-            Rectangle card = full;
-            Draw.FillRound(g, Theme.Surface, card, radius);
-            Draw.StrokeRound(g, Theme.Border, card, radius, 1f);
+            Draw.FillRound(g, Theme.Surface, full, radius);
+            Draw.StrokeRound(g, Theme.Border, full, radius, 1f);
 
             int iconSide = Draw.Scale(this, 21);
             var iconRect = new Rectangle(pad, pad, iconSide, iconSide);
@@ -199,9 +198,9 @@ namespace _dormeNo
             int titleLeft = iconRect.Right + Draw.Scale(this, 10);
             int right = removeRect.Left - Draw.Scale(this, 6);
             // The count is right-aligned in the top row and ends just left of the cross.
-            string right2 = fileCount + " 个文件";
+            string countText = fileCount + " 个文件";
             var countRect = new Rectangle(titleLeft, pad, Math.Max(0, right - titleLeft), Draw.Scale(this, 20));
-            TextRenderer.DrawText(g, right2, Theme.FontSmall, countRect, Theme.TextMuted,
+            TextRenderer.DrawText(g, countText, Theme.FontSmall, countRect, Theme.TextMuted,
                 TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
             string statusText = "";
@@ -245,7 +244,7 @@ namespace _dormeNo
                 }
             }
 
-            int countWidth = TextRenderer.MeasureText(right2, Theme.FontSmall).Width;
+            int countWidth = TextRenderer.MeasureText(countText, Theme.FontSmall).Width;
             // The title gets what remains after the count and a 10-pixel gap. It shrinks further
             // so the status fits right after it. The status follows the title's actual width, not
             // a fixed column.
