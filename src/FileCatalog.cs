@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -557,17 +556,17 @@ namespace _dormeNo {
                         item.FolderCount++;
                     }
                 } catch { }
-                string[] names2;
-                try { names2 = Directory.GetFiles(child); } catch { continue; }
-                Array.Sort(names2, StringComparer.OrdinalIgnoreCase);
-                for (int j = 0; j < names2.Length; j++) {
-                    if (IsHiddenPath(names2[j])) continue;
-                    if (!IsWhitelisted(Path.GetFileName(names2[j]))) continue;
+                string[] files;
+                try { files = Directory.GetFiles(child); } catch { continue; }
+                Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+                for (int j = 0; j < files.Length; j++) {
+                    if (IsHiddenPath(files[j])) continue;
+                    if (!IsWhitelisted(Path.GetFileName(files[j]))) continue;
                     // The names are sorted first, so FirstFile is the first whitelisted name in
                     // case-insensitive ordinal order.
-                    if (item.FirstFile == null) item.FirstFile = Path.GetFileName(names2[j]);
+                    if (item.FirstFile == null) item.FirstFile = Path.GetFileName(files[j]);
                     try {
-                        FileInfo fi = new FileInfo(names2[j]);
+                        FileInfo fi = new FileInfo(files[j]);
                         item.Count++;
                         item.Bytes += fi.Length;
                         if (fi.LastWriteTime > item.Modified) item.Modified = fi.LastWriteTime;
