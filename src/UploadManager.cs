@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -164,13 +163,13 @@ namespace _dormeNo
             string targetName = name;
             bool overwrite = false;
 
-            string sameHashFull = System.IO.Path.Combine(folderFull, targetName);
-            bool conflict = System.IO.File.Exists(sameHashFull);
+            string sameNameFull = Path.Combine(folderFull, targetName);
+            bool conflict = File.Exists(sameNameFull);
 
             if (hash.Length > 0)
             {
                 // The same-named file is passed only when it is about to be overwritten.
-                string dupFull = catalog.FindByHash(hash, request.Size, (action == "overwrite" && conflict) ? sameHashFull : null);
+                string dupFull = catalog.FindByHash(hash, request.Size, (action == "overwrite" && conflict) ? sameNameFull : null);
                 if (dupFull != null)
                 {
                     // A hash match is settled by the action. "skip" drops the upload; anything but
@@ -193,7 +192,7 @@ namespace _dormeNo
                     result.TargetName = targetName;
                     try
                     {
-                        FileInfo existing = new FileInfo(System.IO.Path.Combine(folderFull, targetName));
+                        FileInfo existing = new FileInfo(Path.Combine(folderFull, targetName));
                         if (existing.Exists)
                         {
                             result.ExistingSize = existing.Length;
@@ -478,7 +477,7 @@ namespace _dormeNo
                 sessionDir = session.SessionDir;
             }
 
-            string assembled = System.IO.Path.Combine(sessionDir, "assembled.bin");
+            string assembled = Path.Combine(sessionDir, "assembled.bin");
             try
             {
                 using (FileStream output = new FileStream(assembled, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, FileOptions.SequentialScan))
