@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 namespace _dormeNo {
 internal sealed class WebAuth {
 readonly object gate = new object();
@@ -35,13 +33,13 @@ if (!Required) return true;
 if (password == null) return false;
 string salt = ConfigStore.Instance.Read(c => c.PasswordSalt);
 string hash = ConfigStore.Instance.Read(c => c.PasswordHash);
-string second = ComposeHash(salt, password);
+string computed = ComposeHash(salt, password);
 // Case is ignored, so a stored hash in upper- or lower-case hex still matches.
-if (String.Equals(second, hash, StringComparison.OrdinalIgnoreCase)) return true;
+if (String.Equals(computed, hash, StringComparison.OrdinalIgnoreCase)) return true;
 // A hash saved in the older form, one SHA-256 of salt|password, still matches, and is then
 // replaced by the stretched one.
 if (!String.Equals(Hashing.Sha256String(salt + "|" + password), hash, StringComparison.OrdinalIgnoreCase)) return false;
-ConfigStore.Instance.Mutate(c => c.PasswordHash = second);
+ConfigStore.Instance.Mutate(c => c.PasswordHash = computed);
 return true;
 }
 public string IssueToken() {
